@@ -106,7 +106,7 @@ namespace Talvavan.Cdb
                 }
                 catch (TimeoutException)
                 {
-
+                    continue;
                 }
                 ms.WriteByte(bVal);
                 bytesRead++;

@@ -131,7 +131,7 @@ namespace Talvavan.Cdb
         {
             Console.WriteLine("cdblauncher : Installing cdb on device.");
             string cdbDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string cdbInstallerBatFile = cdbDirectory + "\\cdbinstaller.bat";
+            string cdbInstallerBatFile = cdbDirectory + Path.DirectorySeparatorChar + "cdbinstaller.bat";
             
             if (!File.Exists(cdbInstallerBatFile))
             {

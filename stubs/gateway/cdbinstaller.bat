@@ -1,0 +1,10 @@
+#!/bin/sh
+# Stand-in for the gateway cdb installer: "cdbinstaller.bat -g usb -p <id>" installs cdb on the
+# attached gateway device <id> (an id in GW_DEVICES), leaving the marker cdb_installed_<id> in the
+# working folder for the stand-in server; any other device fails.
+[ "$1 $2 $3" = "-g usb -p" ] && [ -n "$4" ] || { echo "no gateway device given" >&2; exit 2; }
+for id in $GW_DEVICES; do
+    [ "$id" = "$4" ] && touch "cdb_installed_$4" && exit 0
+done
+echo "gateway device $4 is not attached" >&2
+exit 1

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace Talvavan.Cdb.Tests
@@ -40,11 +39,7 @@ namespace Talvavan.Cdb.Tests
         void StopServer()
         {
             gateway.StopGWServer();
-            for (int waited = 0; gateway.IsGWServerRunning(); waited += 50)
-            {
-                Assert.True(waited < 10000, "cdbgwserver still runs");
-                Thread.Sleep(50);
-            }
+            Running.Until(() => !gateway.IsGWServerRunning(), 10000, () => "cdbgwserver still runs");
         }
 
         [Fact]

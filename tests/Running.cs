@@ -49,9 +49,17 @@ namespace Talvavan.Cdb.Tests
 
         public void WaitFor(string text)
         {
-            for (int waited = 0; !Output.Contains(text); waited += 50)
+            Until(() => Output.Contains(text), 20000, () => "no '" + text + "' in: " + Output);
+        }
+
+        /// <summary>
+        /// Polls every 50 ms until the condition holds; fails after the given time.
+        /// </summary>
+        public static void Until(Func<bool> condition, int milliseconds, Func<string> failure)
+        {
+            for (int waited = 0; !condition(); waited += 50)
             {
-                Assert.True(waited < 20000, "no '" + text + "' in: " + Output);
+                Assert.True(waited < milliseconds, failure());
                 Thread.Sleep(50);
             }
         }
@@ -92,11 +100,7 @@ namespace Talvavan.Cdb.Tests
         public DiagLine(params string[] device)
         {
             socat = new Running("/usr/bin/socat", new[] { "pty,raw,echo=0,link=" + A, "pty,raw,echo=0,link=" + B });
-            for (int waited = 0; !File.Exists(A) || !File.Exists(B); waited += 50)
-            {
-                Assert.True(waited < 10000, "socat made no pair");
-                Thread.Sleep(50);
-            }
+            Running.Until(() => File.Exists(A) && File.Exists(B), 10000, () => "socat made no pair");
             if (device.Length > 0)
             {
                 Device = new Running("cdbdevice", device.Prepend(B).ToArray());

@@ -137,7 +137,7 @@ namespace Talvavan.Cdb
                 String launcherPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 String cttoolPath = launcherPath + System.IO.Path.DirectorySeparatorChar + "ct.exe";
 
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo.FileName = cttoolPath;
                 p.StartInfo.Arguments = "-g usb listtargets -s ";
                 p.StartInfo.WorkingDirectory = launcherPath;
@@ -147,6 +147,8 @@ namespace Talvavan.Cdb
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.Start();
+                p.BeginErrorReadLine();
+                System.Threading.Tasks.Task<String> listing = p.StandardOutput.ReadToEndAsync();
 
                 // The device list gets at most 3 seconds. If the tool is still running it is
                 // killed and the list stays empty.
@@ -158,8 +160,8 @@ namespace Talvavan.Cdb
                 else
                 {
 
-                    StreamReader reader = p.StandardOutput;
-                    while (!reader.EndOfStream)
+                    StringReader reader = new StringReader(listing.Result);
+                    while (reader.Peek() >= 0)
                     {
                         String line = reader.ReadLine();
                         // Only lines of the form "usb <name> ..." count, and the second field is

@@ -125,7 +125,8 @@ namespace Talvavan.Cdb
         }
 
         /// <summary>
-        /// Waits up to 60 seconds, then reads ExitCode. Any nonzero code throws.
+        /// Waits up to 60 seconds, draining the installer's output, and kills an installer still
+        /// running then. A timeout or any nonzero ExitCode throws.
         /// </summary>
         private void InstallCDB()
         {
@@ -146,9 +147,15 @@ namespace Talvavan.Cdb
             cdbInstallerStartInfo.RedirectStandardOutput = true;
             cdbInstallerStartInfo.RedirectStandardError = true;
             cdbInstallerStartInfo.CreateNoWindow = true;
-            Process cdbInstallerProc = Process.Start(cdbInstallerStartInfo);
-            cdbInstallerProc.WaitForExit(60000);
-            if (cdbInstallerProc.ExitCode != 0)
+            using Process cdbInstallerProc = Process.Start(cdbInstallerStartInfo);
+            cdbInstallerProc.BeginOutputReadLine();
+            cdbInstallerProc.BeginErrorReadLine();
+            bool cdbInstallerExited = cdbInstallerProc.WaitForExit(60000);
+            if (!cdbInstallerExited)
+            {
+                cdbInstallerProc.Kill(true);
+            }
+            if (!cdbInstallerExited || cdbInstallerProc.ExitCode != 0)
             {
                 throw new Exception("cdb installation failed");
             }

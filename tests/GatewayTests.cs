@@ -78,6 +78,20 @@ namespace Talvavan.Cdb.Tests
         }
 
         [Fact]
+        public void InstallerOutputIsDrainedAndASlowInstallerIsStopped()
+        {
+            string installed = Path.Combine(Running.Folder, "cdb_installed_351602000503340");
+            string verbose = Running.Launch(new[] { "-detach" }, ("GW_DEVICES", Devices), ("GW_INSTALL_PROGRESS", "5000"));
+            Assert.True(File.Exists(installed), verbose);
+            File.Delete(installed);
+
+            string slow = Running.Launch(new[] { "-detach" }, ("GW_DEVICES", Devices), ("GW_INSTALL_SECONDS", "62"));
+            Assert.Contains("cdblauncher :  cdb installation failed", slow);
+            System.Threading.Thread.Sleep(4000);
+            Assert.False(File.Exists(installed));
+        }
+
+        [Fact]
         public void ServerErrorLineEndsTheLaunch()
         {
             TcpListener taken = new TcpListener(IPAddress.Loopback, 0);

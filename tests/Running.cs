@@ -66,7 +66,7 @@ namespace Talvavan.Cdb.Tests
 
         public string Finish()
         {
-            Assert.True(Process.WaitForExit(60000), "still running: " + Output);
+            Assert.True(Process.WaitForExit(90000), "still running: " + Output);
             reader.Wait();
             return Output;
         }

@@ -30,6 +30,7 @@ namespace Talvavan.Cdb.Tests
         }
 
         static string Log => Path.Combine(Running.Folder, "cdbgwserver.log");
+        static string Installed => Path.Combine(Running.Folder, "cdb_installed_351602000503340");
 
         static string Launch(params string[] args)
         {
@@ -72,7 +73,7 @@ namespace Talvavan.Cdb.Tests
         {
             string output = Launch("-detach");
             Assert.DoesNotContain("Sending", output);
-            Assert.True(File.Exists(Path.Combine(Running.Folder, "cdb_installed_351602000503340")));
+            Assert.True(File.Exists(Installed));
             Assert.True(gateway.IsGWServerRunning());
             Assert.DoesNotContain("launch:", File.ReadAllText(Log));
         }
@@ -80,15 +81,14 @@ namespace Talvavan.Cdb.Tests
         [Fact]
         public void InstallerOutputIsDrainedAndASlowInstallerIsStopped()
         {
-            string installed = Path.Combine(Running.Folder, "cdb_installed_351602000503340");
             string verbose = Running.Launch(new[] { "-detach" }, ("GW_DEVICES", Devices), ("GW_INSTALL_PROGRESS", "5000"));
-            Assert.True(File.Exists(installed), verbose);
-            File.Delete(installed);
+            Assert.True(File.Exists(Installed), verbose);
+            File.Delete(Installed);
 
             string slow = Running.Launch(new[] { "-detach" }, ("GW_DEVICES", Devices), ("GW_INSTALL_SECONDS", "62"));
             Assert.Contains("cdblauncher :  cdb installation failed", slow);
             System.Threading.Thread.Sleep(4000);
-            Assert.False(File.Exists(installed));
+            Assert.False(File.Exists(Installed));
         }
 
         [Fact]

@@ -65,7 +65,7 @@ namespace Talvavan.Cdb
         /// Payload is a 32-bit byte count followed by the argv bytes. For example, 20 argument
         /// bytes give 2 + 2 + 4 + 20 + 2 CRC + 1 flag = 31 bytes.
         /// </summary>
-        protected void Initlialize(MemoryStream programArgsMemoryStream)
+        protected void Initialize(MemoryStream programArgsMemoryStream)
         {
             StartFrame();
 
@@ -122,7 +122,7 @@ namespace Talvavan.Cdb
         }
         public A1DiagCdbLaunchReq(ArgParser args)
         {
-            Initlialize(BuildCdbLaunchReq(args));
+            Initialize(BuildCdbLaunchReq(args));
         }
         /// <summary>
         /// BinaryWriter encodes chars as UTF-8 by default, so ASCII arguments take one byte per

@@ -75,7 +75,7 @@ namespace Talvavan.Cdb
         /// </summary>
         private MemoryStream ReadFrame()
         {
-            // Read Frame till a Delimeter Enconter
+            // Read Frame till a Delimiter is encountered
             MemoryStream ms = null;
             if (currentFrame != null)
             {

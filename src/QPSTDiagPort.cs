@@ -61,7 +61,7 @@ namespace Talvavan.Cdb
         /// <summary>
         /// Milliseconds passed to WaitForServerRunning, which is 30 seconds.
         /// </summary>
-        const int sererWaitTimeOutMs = 30000;
+        const int serverWaitTimeOutMs = 30000;
         const short RESPONSE_BUFFER_SIZE = 1024;
         string portName;
 
@@ -74,7 +74,7 @@ namespace Talvavan.Cdb
         short? clientId = null;
         short? portId = null;
 
-        byte[] responseBufffer = new byte[RESPONSE_BUFFER_SIZE];
+        byte[] responseBuffer = new byte[RESPONSE_BUFFER_SIZE];
              
         public QPSTDiagPort(string portName)
         {
@@ -89,7 +89,7 @@ namespace Talvavan.Cdb
         public override void Open()
         {
             server = new AtlasServerClass();
-            server.WaitForServerRunning(sererWaitTimeOutMs);
+            server.WaitForServerRunning(serverWaitTimeOutMs);
             clientId = server.ClientRegister(clientDetails.clientName, clientDetails.machineName, clientDetails.processId, clientDetails.bShowOnClientListView);
             resources = server.GetIAtlasResources();
             portId = resources.GetIAtlasPortConfig().GetPortIdByPortName(portName);
@@ -126,10 +126,10 @@ namespace Talvavan.Cdb
                                 stime_sec: 0,
                                 wait_millisec: (uint)timeout,
                                 rsp_size: ref bufferSize,
-                                rsp_buf: ref responseBufffer[0]);
+                                rsp_buf: ref responseBuffer[0]);
             // Parses from the start of the fixed buffer. The parser returns null when the header
             // or command does not match.
-            MemoryStream ms = new MemoryStream(responseBufffer);
+            MemoryStream ms = new MemoryStream(responseBuffer);
             if (ms != null)
             {
                 response = A1DiagRspParser.GetRsp(request.subsys_cmd, ms);

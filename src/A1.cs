@@ -145,7 +145,7 @@ namespace Talvavan.Cdb
         public A1DiagStartProgramRsp(MemoryStream ms, BinaryReader reader)
             : base(A1DiagStartProgramReq.A1_START_PROGRAM_ARGS_CMD)
         {
-            errno = (int) reader.ReadInt32();
+            errno = reader.ReadInt32();
         }
     }
 

@@ -43,7 +43,6 @@ namespace Talvavan.Cdb
         {
             // We switch between normal mode and "read an option value" mode.
             string currentOption = null;
-            string currentArg;
             string trimmedArg;
             // A leading "-", "--" or "/" marks an option name, and only one prefix is removed.
             Regex digrams = new Regex(@"^-{1,2}|^/", RegexOptions.Compiled | RegexOptions.IgnoreCase);
@@ -56,7 +55,7 @@ namespace Talvavan.Cdb
                 if (digrams.IsMatch(arg))
                 {
                     // remove any of "^-{1,2}" "^/"
-                    trimmedArg = (string) digrams.Replace(arg, emptystringdigram);
+                    trimmedArg = digrams.Replace(arg, emptystringdigram);
                     // A new option while the previous one still waits for its value means that
                     // value was never given.
                     if (currentOption != null)

@@ -93,8 +93,7 @@ namespace Talvavan.Cdb
             {
                 try
                 {
-                    int data = -1;
-                    data = port.ReadByte();
+                    int data = port.ReadByte();
                     if (data >= 0)
                     {
                         bVal = (byte)(data & 0xff);

@@ -49,14 +49,12 @@ namespace Talvavan.Cdb
                                     };
 
             string wholePathNameToCheck;
-            string directoryValue;
             foreach (string path in search_paths)
             {
                 wholePathNameToCheck = System.Environment.ExpandEnvironmentVariables(path);
                 if (File.Exists(wholePathNameToCheck))
                 {
-                    directoryValue = Path.GetDirectoryName(wholePathNameToCheck);
-                    return directoryValue;
+                    return Path.GetDirectoryName(wholePathNameToCheck);
                 }
             }
             return ".";

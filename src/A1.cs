@@ -20,12 +20,12 @@ namespace Talvavan.Cdb
         }
 
         /// <summary>
-        /// Frame header: the same 0x384B value the parser checks as DSM_DIAG, then the command.
+        /// Frame header: DSM_DIAG, the same value the parser checks, then the command.
         /// BinaryWriter writes both little-endian.
         /// </summary>
         protected void StartFrame()
         {
-            packetWriter.Write((UInt16)0x384B);
+            packetWriter.Write(A1DiagRspParser.DSM_DIAG);
             packetWriter.Write(subsys_cmd);
         }
 
@@ -37,7 +37,7 @@ namespace Talvavan.Cdb
         {
             UInt16 crc = ComputeCRC(packetMemoryStream.GetBuffer(), packetMemoryStream.Length);
             packetWriter.Write(crc);
-            packetWriter.Write((byte)0x7E);
+            packetWriter.Write(BareDiagPort.HDLC_FRAME_FLAG);
         }
         public MemoryStream packetStream { get { return packetMemoryStream; } }
     }
@@ -190,7 +190,7 @@ namespace Talvavan.Cdb
 
     internal static class A1DiagRspParser
     {
-        const UInt16 DSM_DIAG = 0x384B;
+        internal const UInt16 DSM_DIAG = 0x384B;
 
         /// <summary>
         /// Returns null on a wrong header, a different command or an unsupported one, so callers

@@ -8,7 +8,7 @@ namespace Talvavan.Cdb
     internal class BareDiagPort : DiagPort
     {
         const int DEVICE_DEFAULT_BAUD = 115200;
-        const byte HDLC_FRAME_FLAG = 0x7E;
+        internal const byte HDLC_FRAME_FLAG = 0x7E;
 
         /// <summary>
         /// Set from the timer thread. The read loops check it to stop.
